@@ -117,6 +117,11 @@ internal sealed class LauncherWindow : Form {
 		GlyphButton min = new GlyphButton('m');
 		Add(min, W - 92, 0, 46, TitleH);
 		min.Click += delegate { WindowState = FormWindowState.Minimized; };
+		GlyphButton gear = new GlyphButton('g');
+		Add(gear, W - 138, 0, 46, TitleH);
+		gear.Click += delegate { settings.Show(gear, new Point(0, TitleH)); };
+
+		BuildSettings();
 
 		BuildChooser();
 

@@ -360,7 +360,7 @@ static class PbrLauncher
         {
             // Compared with full paths ignoring case, so running the installed copy itself copies
             // nothing and only refreshes shortcuts.
-            string me = Process.GetCurrentProcess().MainModule.FileName;
+            string me = Application.ExecutablePath;
             string dest = InstalledLauncher;
             if (!String.Equals(Path.GetFullPath(me), Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase))
             {
@@ -1041,7 +1041,7 @@ static class PbrLauncher
         }
         if (!String.IsNullOrEmpty(World) && Prefs.Online) si.EnvironmentVariables["PBR_WORLD"] = World;
         else si.EnvironmentVariables.Remove("PBR_WORLD");
-        string self = Process.GetCurrentProcess().MainModule.FileName;
+        string self = Application.ExecutablePath;
     // The game is told to restart the installed launcher copy when one exists, except for --dir
     // runs, which point it back at this executable.
     si.EnvironmentVariables["PBR_LAUNCHER"] =
