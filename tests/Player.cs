@@ -91,7 +91,7 @@ public sealed class Server : IDisposable
     {
         string folder = Path.Combine(Top, channel + "-" + version);
         Directory.CreateDirectory(folder);
-        File.Copy(Path.Combine(Player.Repo, "stubs", "game", "bin", "Release", "net48", "Game.exe"), Path.Combine(folder, "Game.exe"));
+        File.Copy(Path.Combine(Player.Repo, "stubs", "game", "bin", "Release", "net48", "Game.exe"), Path.Combine(folder, "Game.exe"), true);
         foreach ((string p, string t) in files)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, p)));
