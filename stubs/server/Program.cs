@@ -112,12 +112,13 @@ public sealed class StandIn
         File.WriteAllText(Path.Combine(root, "channels", channel + ".json"), new JsonObject { ["version"] = version }.ToJsonString());
     }
 
-    // A CA made for this start, and a certificate for localhost that it signs.
+    // A CA made for this start, and a certificate for localhost that it signs. Each CA has a name of
+    // its own, so Mono finds this one among those that earlier starts left in the trust store.
     static X509Certificate2 Certificate(string caFile)
     {
         DateTimeOffset from = DateTimeOffset.UtcNow.AddDays(-1), to = DateTimeOffset.UtcNow.AddYears(1);
         using RSA caKey = RSA.Create(2048);
-        CertificateRequest caReq = new CertificateRequest("CN=PBR stand-in CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        CertificateRequest caReq = new CertificateRequest("CN=PBR stand-in CA " + Guid.NewGuid().ToString("N"), caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         caReq.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         caReq.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
         caReq.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caReq.PublicKey, false));
