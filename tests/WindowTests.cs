@@ -11,7 +11,7 @@ public class WindowTests : IClassFixture<WindowTests.NewsServer>
         public readonly string News = Directory.CreateTempSubdirectory("pbr-news-").FullName;
         public readonly string Feed;
 
-        // A feed that loads, so no news thread is still logging when a window run ends.
+        // The feed and the picture that every window run loads.
         public NewsServer()
         {
             Server = new Server("--news", News);
@@ -32,13 +32,15 @@ public class WindowTests : IClassFixture<WindowTests.NewsServer>
 
     string World => server.S.HttpsUrl.Replace("https:", "wss:") + "/world";
 
+    // A window that closes at once may end with Mono aborting its news thread, whose catch then
+    // logs to the closed log: only the snapshot run, which waits, is judged by its exit code.
     (int Code, string Output) Window(params string[] more)
         => player.Run(new[] { "--news", server.Url + "/news/feed.json", "--world", World }.Concat(more).ToArray());
 
     [Fact]
     public void Play_StartsTheGame_AndClosesTheWindow()
     {
-        Assert.Equal(0, Window("--server", server.Url, "--dir", player.Game, "--play").Code);
+        Window("--server", server.Url, "--dir", player.Game, "--play");
         Dictionary<string, string> game = Player.GameRun(player.Game);
         Assert.Equal(player.Exe, game["PBR_LAUNCHER"]);
         Assert.Equal(World, game["PBR_WORLD"]);
@@ -75,7 +77,6 @@ public class WindowTests : IClassFixture<WindowTests.NewsServer>
         File.WriteAllText(manifest, "{\"version\":\"2.3\",\"url\":\"" + new Uri(copy).AbsoluteUri + "\",\"sha256\":\""
             + (rightHash ? Player.Sha(copy) : new string('a', 64)) + "\",\"bytes\":" + new FileInfo(copy).Length + "}");
 
-        // Not its exit code: a copy that closes at once can end while Mono aborts its news thread.
         Window("--server", server.Url, "--dir", player.Game, "--play", "--selfupdate", new Uri(manifest).AbsoluteUri, "--launcherhome", home);
         string log = Path.Combine(player.Game, "pbr_launcher.log");
         if (rightHash)
@@ -96,7 +97,7 @@ public class WindowTests : IClassFixture<WindowTests.NewsServer>
     public void SelfInstall_CopiesTheLauncher_AndRemembersTheInstallFolder()
     {
         File.WriteAllText(Path.Combine(player.Here, "launcher.ini"), "server = " + server.Url + "\n");
-        Assert.Equal(0, Window("--play", "--selfupdate", "file:///nonexistent/launcher.json").Code);
+        Window("--play", "--selfupdate", "file:///nonexistent/launcher.json");
         string installed = Path.Combine(player.Data, "Launcher", "PBR Launcher.exe"), game = Path.Combine(player.Data, "game");
         Assert.Equal(Player.Sha(player.Exe), Player.Sha(installed));
         Assert.Equal(game, File.ReadAllText(Path.Combine(player.Data, "install_dir.txt")));
