@@ -258,7 +258,7 @@ internal sealed class LauncherWindow : Form {
 			using (LinearGradientBrush vignette = new LinearGradientBrush(new Rectangle(0, 250, W, 200),
 					Color.FromArgb(0, Theme.Night), Theme.Night, 90))
 				g.FillRectangle(vignette, 0, 250, W, 200);
-			g.FillRectangle(new SolidBrush(Theme.Night), 0, 449, W, 241);
+			using (SolidBrush night = new SolidBrush(Theme.Night)) g.FillRectangle(night, 0, 449, W, 241);
 			using (LinearGradientBrush bar = new LinearGradientBrush(new Rectangle(0, 0, W, 70),
 					Color.FromArgb(190, 8, 10, 22), Color.FromArgb(0, 8, 10, 22), 90))
 				g.FillRectangle(bar, 0, 0, W, 70);
@@ -268,7 +268,8 @@ internal sealed class LauncherWindow : Form {
 
 			// Title bar
 			if (crestSmall != null) g.DrawImage(crestSmall, 12, 7, 30, 30f * crestSmall.Height / crestSmall.Width);
-			using (Font f = new Font("Segoe UI Semibold", 9)) g.DrawString("PROJECT  BACKYARD:  ROCKETS", f, new SolidBrush(Theme.Cream), 50, 11);
+			using (Font f = new Font("Segoe UI Semibold", 9))
+			using (SolidBrush cream = new SolidBrush(Theme.Cream)) g.DrawString("PROJECT  BACKYARD:  ROCKETS", f, cream, 50, 11);
 
 			// Logo
 			if (crest != null) g.DrawImage(crest, 46, 92, 170, 170f * crest.Height / crest.Width);
@@ -282,11 +283,12 @@ internal sealed class LauncherWindow : Form {
 						g.DrawString("ROCKETS", f2, orange, 227, 163);
 				}
 			}
-			using (Font f3 = new Font("Segoe UI", 13, FontStyle.Italic)) g.DrawString("An Open World Model Rocket Simulator", f3, new SolidBrush(Theme.Cream), 236, 252);
+			using (Font f3 = new Font("Segoe UI", 13, FontStyle.Italic))
+			using (SolidBrush cream = new SolidBrush(Theme.Cream)) g.DrawString("An Open World Model Rocket Simulator", f3, cream, 236, 252);
 
 			// Beta badge
 			using (GraphicsPath pill = Theme.Round(new RectangleF(238, 288, 112, 26), 13)) {
-				g.FillPath(new SolidBrush(Theme.Orange), pill);
+				using (SolidBrush orange = new SolidBrush(Theme.Orange)) g.FillPath(orange, pill);
 				using (Font f = new Font("Segoe UI", 9, FontStyle.Bold))
 				using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }) {
 					g.DrawString("OPEN BETA", f, Brushes.White, new RectangleF(238, 288, 112, 26), sf);

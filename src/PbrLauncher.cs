@@ -107,7 +107,7 @@ static class PbrLauncher
     /// window.
     /// </summary>
     static LauncherWindow Win;                          // null in console mode
-    static StreamWriter Log;
+    static TextWriter Log;                              // synchronized: several threads write
     /// <summary>
     /// Ready sets ReadyExe and ReadyVersion. Play and Go refuse to start anything while ReadyExe is
     /// empty. Account is the name shown for the signed-in player.
@@ -273,10 +273,9 @@ static class PbrLauncher
 
         // Opened in append mode only for a run started by a self-update; every other run truncates
         // the log.
-        Log = new StreamWriter(Path.Combine(Dir, "pbr_launcher.log"),
+        Log = TextWriter.Synchronized(new StreamWriter(Path.Combine(Dir, "pbr_launcher.log"),
                                SelfUpdatedFrom != null,   // keep the log of the run that updated to this one
-                               new UTF8Encoding(false));
-        Log.AutoFlush = true;
+                               new UTF8Encoding(false)) { AutoFlush = true });
 
         // Done before any run starts, so SignedIn finds no saved session and asks again.
         if (SignOut) { try { File.Delete(SessionPath); } catch { } }
@@ -294,7 +293,7 @@ static class PbrLauncher
         Win = new LauncherWindow();
         // The background work starts only once the window is shown, because AskLogin and Ready
         // reach the window through Invoke and BeginInvoke, which need its handle.
-        Win.Shown += (s, e) => { StartRun(false); StartNews(); StartWorldWatch(); };
+        Win.Shown += (s, e) => { StartRun(Verify); StartNews(); StartWorldWatch(); };
 
         if (Snapshot != null)     // off-screen render, for checking the window by hand
         {
@@ -1551,8 +1550,8 @@ static class PbrLauncher
 
     /// <summary>
     /// True only when both parse and the remote is strictly higher. Newer("2.10", "2.2") is true
-    /// because parts compare as numbers. Newer("3", "2.2") pads to "3.0" and is true. A null or
-    /// unparsable remote gives false.
+    /// because parts compare as numbers. Newer("3", "2.2") pads to "3.0.0.0" and is true, and
+    /// Newer("2.2.0.0", "2.2") is false. A null or unparsable remote gives false.
     /// </summary>
     public static bool Newer(string remote, string ours)
     {
@@ -1561,11 +1560,13 @@ static class PbrLauncher
             && Version.TryParse(PadVersion(ours), out b) && a > b;
     }
 
-    // System.Version wants at least major.minor, so "3" becomes "3.0".
+    // System.Version counts a missing part as lower than 0, so every version is padded to four
+    // parts: "3" becomes "3.0.0.0" and "2.2" "2.2.0.0".
     static string PadVersion(string v)
     {
         v = (v ?? "").Trim();
-        return v.IndexOf('.') < 0 ? v + ".0" : v;
+        while (v.Split('.').Length < 4) v += ".0";
+        return v;
     }
 
     /// <summary>

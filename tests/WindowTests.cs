@@ -94,11 +94,30 @@ public class WindowTests : IClassFixture<WindowTests.NewsServer>
     }
 
     [Fact]
-    public void SelfInstall_CopiesTheLauncher_AndRemembersTheInstallFolder()
+    public void VerifyOption_RepairsADamagedFile_InTheWindowToo()
     {
+        player.Run("--quiet", "--server", server.Url, "--dir", player.Game, "--nolaunch");
+        File.WriteAllText(Path.Combine(player.Game, "a.txt"), "ALPHA");
+        Window("--server", server.Url, "--dir", player.Game, "--verify", "--play");
+        Player.GameRun(player.Game);
+        Assert.Equal("alpha", File.ReadAllText(Path.Combine(player.Game, "a.txt")));
+    }
+
+    // A copy of the same version, written 2.2.0.0, with other bytes is replaced too.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void SelfInstall_CopiesTheLauncher_AndRemembersTheInstallFolder(bool sameVersionThere)
+    {
+        string installed = Path.Combine(player.Data, "Launcher", "PBR Launcher.exe"), game = Path.Combine(player.Data, "game");
+        if (sameVersionThere)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(installed));
+            File.WriteAllText(Path.Combine(player.Top, "v.cs"), "[assembly: System.Reflection.AssemblyFileVersion(\"2.2.0.0\")] class P { static void Main() { } }");
+            Process.Start("mcs", new[] { "-out:" + installed, Path.Combine(player.Top, "v.cs") }).WaitForExit();
+        }
         File.WriteAllText(Path.Combine(player.Here, "launcher.ini"), "server = " + server.Url + "\n");
         Window("--play", "--selfupdate", "file:///nonexistent/launcher.json");
-        string installed = Path.Combine(player.Data, "Launcher", "PBR Launcher.exe"), game = Path.Combine(player.Data, "game");
         Assert.Equal(Player.Sha(player.Exe), Player.Sha(installed));
         Assert.Equal(game, File.ReadAllText(Path.Combine(player.Data, "install_dir.txt")));
         Assert.Equal(installed, Player.GameRun(game)["PBR_LAUNCHER"]);
