@@ -144,14 +144,14 @@ static class PbrLauncher
     /// A per-user local application data folder. It holds the remembered install path, the session,
     /// preferences, the news cache and the installed launcher copy.
     /// </summary>
-    static string LabFolder
+    static string DataFolder
     {
         get { return Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData),
             "ValmeLix", "PBR"); }
     }
-    static string RememberedPath { get { return Path.Combine(LabFolder, "install_dir.txt"); } }
-    public static string DefaultInstallDir { get { return Path.Combine(LabFolder, "game"); } }
+    static string RememberedPath { get { return Path.Combine(DataFolder, "install_dir.txt"); } }
+    public static string DefaultInstallDir { get { return Path.Combine(DataFolder, "game"); } }
 
     /// <summary>
     /// Search order: a game folder beside the launcher that already has the state file, then a
@@ -183,7 +183,7 @@ static class PbrLauncher
         // Remembering is best effort; a failure here leaves the install itself untouched.
         try
         {
-            Directory.CreateDirectory(LabFolder);
+            Directory.CreateDirectory(DataFolder);
             File.WriteAllText(RememberedPath, Path.GetFullPath(dir));
         }
         catch (Exception) { }
@@ -198,7 +198,7 @@ static class PbrLauncher
 
         string here = AppDomain.CurrentDomain.BaseDirectory;
         Dir = Path.Combine(here, "game");
-        SessionPath = Path.Combine(LabFolder, "session.json");
+        SessionPath = Path.Combine(DataFolder, "session.json");
 
         // Read before the arguments are parsed, so any command-line option overrides the same
         // setting from the file.
@@ -1092,7 +1092,7 @@ static class PbrLauncher
     public static List<NewsItem> News = new List<NewsItem>();
     public static string NewsState = "Loading the news...";
 
-    static string NewsDir { get { return Path.Combine(LabFolder, "news"); } }
+    static string NewsDir { get { return Path.Combine(DataFolder, "news"); } }
 
     static void StartNews()
     {
@@ -1492,7 +1492,7 @@ static class PbrLauncher
 
     public static class Prefs
     {
-        static string PathOf { get { return Path.Combine(LabFolder, "launcher_prefs.json"); } }
+        static string FilePath { get { return Path.Combine(DataFolder, "launcher_prefs.json"); } }
 
         public static bool CloseOnPlay = true;
         public static bool Online = true;
@@ -1505,7 +1505,7 @@ static class PbrLauncher
         {
             try
             {
-                Dictionary<string, object> d = Js.Deserialize<Dictionary<string, object>>(File.ReadAllText(PathOf));
+                Dictionary<string, object> d = Js.Deserialize<Dictionary<string, object>>(File.ReadAllText(FilePath));
                 if (d.ContainsKey("close_on_play")) CloseOnPlay = Convert.ToBoolean(d["close_on_play"]);
                 Online = true;          // the shared world is always on
             }
@@ -1516,11 +1516,11 @@ static class PbrLauncher
         {
             try
             {
-                Directory.CreateDirectory(LabFolder);
+                Directory.CreateDirectory(DataFolder);
                 Dictionary<string, object> d = new Dictionary<string, object>();
                 d["close_on_play"] = CloseOnPlay;
                 d["online"] = Online;
-                WriteAtomic(PathOf, Js.Serialize(d));
+                WriteAtomic(FilePath, Js.Serialize(d));
             }
             catch { }
         }
@@ -1536,7 +1536,7 @@ static class PbrLauncher
     /// </summary>
     public static string InstalledLauncher
     {
-        get { return Path.Combine(LabFolder, "Launcher", "PBR Launcher.exe"); }
+        get { return Path.Combine(DataFolder, "Launcher", "PBR Launcher.exe"); }
     }
     /// <summary>
     /// SelfUpdate replaces the executable here, which may not be the one that is running when
@@ -1650,24 +1650,24 @@ static class PbrLauncher
             return false;
         }
 
-        string current = HomeExe, neu = current + ".new"; string old = null;
+        string current = HomeExe, newExe = current + ".new"; string old = null;
         try
         {
             Directory.CreateDirectory(HomeDir);
             Say("Updating the launcher to " + ver + "...", -1);
             // A local file is copied without a hash check during the copy; the size and hash
             // checks below still apply.
-            if (local) File.Copy(new Uri(url).LocalPath, neu, true);
-            else Download(url, sha, neu, delegate(long b) { });
+            if (local) File.Copy(new Uri(url).LocalPath, newExe, true);
+            else Download(url, sha, newExe, delegate(long b) { });
 
-            long got = new FileInfo(neu).Length;
+            long got = new FileInfo(newExe).Length;
             // The size is checked only when the manifest gives a positive byte count.
             if (bytes > 0 && got != bytes)
                 throw new IOException("size " + got + ", launcher.json says " + bytes);
 
             // Hashed again on disk after the download's own check, which also covers the local
             // copy.
-            if (Sha(neu) != sha) throw new IOException("SHA-256 does not match launcher.json");
+            if (Sha(newExe) != sha) throw new IOException("SHA-256 does not match launcher.json");
 
             if (File.Exists(current))
             {
@@ -1683,14 +1683,14 @@ static class PbrLauncher
             }
             // From here the new executable is in place. The old one stays beside it as .old until
             // CleanOld runs.
-            File.Move(neu, current);
+            File.Move(newExe, current);
         }
         catch (Exception ex)
         {
             Log.WriteLine("launcher update to " + ver + " failed: " + ex.Message + "; staying on " + LauncherVersion);
             // put the old launcher back if the swap had started
             try { if (!File.Exists(current) && old != null && File.Exists(old)) File.Move(old, current); } catch { }
-            try { File.Delete(neu); } catch { }
+            try { File.Delete(newExe); } catch { }
             Say("Checking for updates...", -1);
             return false;     // carry on with the copy that is on disk
         }
@@ -1852,8 +1852,8 @@ static class PbrLauncher
             Stopwatch clock = Stopwatch.StartNew();
             for (int i = 0; i < todo.Count; i++)
             {
-                string rel1 = todo[i];
-                KeyValuePair<string, long> f = rel.Files[rel1];
+                string name = todo[i];
+                KeyValuePair<string, long> f = rel.Files[name];
                 string part = Path.Combine(stage, i + ".part");
                 long before1 = before;
                 // A verified blob in the prefetch cache is copied instead of downloaded, and no
@@ -1871,7 +1871,7 @@ static class PbrLauncher
                             total > 0 ? (double)b / total : 1);
                     });
                 before += f.Value;
-                placed.Add(new KeyValuePair<string, string>(part, Full(rel1)));
+                placed.Add(new KeyValuePair<string, string>(part, Full(name)));
             }
 
             // Nothing in the game folder changes until every part has downloaded and matched its
