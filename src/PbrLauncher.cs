@@ -23,7 +23,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -394,13 +393,13 @@ static class PbrLauncher
         {
             Type t = Type.GetTypeFromProgID("WScript.Shell");
             object shell = Activator.CreateInstance(t);
-            object sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+            object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
             Type s = sc.GetType();
-            s.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { target });
-            s.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Path.GetDirectoryName(target) });
-            s.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Title });
-            s.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { target + ",0" });
-            s.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+            s.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { target });
+            s.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { Path.GetDirectoryName(target) });
+            s.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { Title });
+            s.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { target + ",0" });
+            s.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
         }
         catch (Exception ex) { Log.WriteLine("shortcut " + lnk + ": " + ex.Message); }
     }
@@ -705,8 +704,7 @@ static class PbrLauncher
         {
             // PKCE: the challenge goes out, the verifier comes back over this
             // machine's loopback in the same process.
-            byte[] verifierBytes = RandomBytes(48);
-            string verifier = Base64Url(verifierBytes);
+            string verifier = Base64Url(RandomBytes(48));
             string challenge;
             using (SHA256 sha = SHA256.Create())
                 challenge = Base64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier)));
@@ -940,7 +938,7 @@ static class PbrLauncher
             // Enter triggers the Sign in button with its checks, and Esc acts as Not now.
             f.AcceptButton = go; f.CancelButton = cancel;
             f.Controls.AddRange(new Control[] { head, lblMsg, lbe, te, lbp, tp, cn, ln, tn, discord, go, cancel });
-            f.Shown += delegate { (te.Text.Length > 0 ? (Control)tp : (Control)te).Focus(); };
+            f.Shown += delegate { (te.Text.Length > 0 ? tp : te).Focus(); };
             f.ShowDialog(Win);
         });
         email = e; password = p; register = r;
@@ -1573,7 +1571,7 @@ static class PbrLauncher
     /// Arguments with a space, quote or tab are quoted and inner quotes escaped. "C:\My Games"
     /// becomes "C:\My Games" in quotes, while "--quiet" passes unchanged.
     /// </summary>
-    static string JoinArgs(System.Collections.Generic.IEnumerable<string> args)
+    static string JoinArgs(IEnumerable<string> args)
     {
         StringBuilder sb = new StringBuilder();
         foreach (string a in args)
@@ -1855,12 +1853,11 @@ static class PbrLauncher
                 string name = todo[i];
                 KeyValuePair<string, long> f = rel.Files[name];
                 string part = Path.Combine(stage, i + ".part");
-                long before1 = before;
                 // A verified blob in the prefetch cache is copied instead of downloaded, and no
                 // progress is reported for it.
                 if (!FromCache(f.Key, part))
                     Download(rel.UrlFor(f.Key), f.Key, part, delegate(long n) {
-                        long b = before1 + n;
+                        long b = before + n;
                         // The speed counts bytes since the clock started, with elapsed time held
                         // at 0.5 s or more. For example 30 MB after 10 s is 3 MB/s, and with 90 MB
                         // in all the 60 MB left show as "about 20 s left".
