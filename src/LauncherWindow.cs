@@ -86,7 +86,7 @@ internal sealed class LauncherWindow : Form {
 		for (int i = 0; i < 3; i++) Add(new NewsCard(i), 476 + i * 204, 444, 192, 196);
 
 		// Bottom row: builds, account and the website.
-		TextLine builds = new TextLine(() => "Launcher 2.2    Game " + PbrLauncher.GameVersionText) {
+		TextLine builds = new TextLine(() => "Launcher " + PbrLauncher.LauncherVersion + "    Game " + PbrLauncher.GameVersionText) {
 			Colour = () => Theme.Muted, Pt = 8.5f
 		};
 		Add(builds, 28, 660, 420, 22);
@@ -139,7 +139,7 @@ internal sealed class LauncherWindow : Form {
 	private void Add(Control c, int x, int y, int w, int h) {
 		c.SetBounds(x, y, w, h); Controls.Add(c); live.Add(c);
 		// Home on top of the background: the game panel and the control rail.
-		if (y >= 404 && y < 650) home.Add(c);
+		if (y >= PanelRect.Y && y < 650) home.Add(c);
 	}
 
 	private void BuildSettings() {
@@ -263,7 +263,7 @@ internal sealed class LauncherWindow : Form {
 					Color.FromArgb(190, 8, 10, 22), Color.FromArgb(0, 8, 10, 22), 90))
 				g.FillRectangle(bar, 0, 0, W, 70);
 			using (LinearGradientBrush shade = new LinearGradientBrush(new Rectangle(0, 0, 640, 400),
-					Color.FromArgb(170, 10, 14, 30), Color.FromArgb(0, 10, 14, 30), 0f))
+					Color.FromArgb(170, Theme.Night), Color.FromArgb(0, Theme.Night), 0f))
 				g.FillRectangle(shade, 0, 40, 640, 330);
 
 			// Title bar
@@ -300,17 +300,17 @@ internal sealed class LauncherWindow : Form {
 			using (GraphicsPath path = Theme.Round(r, 12)) {
 				using (LinearGradientBrush fill = new LinearGradientBrush(r, Color.FromArgb(240, 24, 33, 60), Color.FromArgb(250, 16, 22, 42), 90))
 					g.FillPath(fill, path);
-				using (Pen edge = new Pen(Color.FromArgb(200, 242, 107, 20), 1.6f)) g.DrawPath(edge, path);
+				using (Pen edge = new Pen(Color.FromArgb(200, Theme.Orange), 1.6f)) g.DrawPath(edge, path);
 			}
 			using (GraphicsPath inner = Theme.Round(new RectangleF(r.X + 5, r.Y + 5, r.Width - 10, r.Height - 10), 9))
-			using (Pen thin = new Pen(Color.FromArgb(60, 255, 196, 92), 1))
+			using (Pen thin = new Pen(Color.FromArgb(60, Theme.Gold), 1))
 				g.DrawPath(thin, inner);
 
 			if (divider) {
-				using (Pen d = new Pen(Color.FromArgb(70, 255, 196, 92), 1)) g.DrawLine(d, 452, PanelRect.Y + 22, 452, PanelRect.Bottom - 22);
-				using (Pen d = new Pen(Color.FromArgb(90, 255, 196, 92), 1)) g.DrawLine(d, 600, 426, 920, 426);
+				using (Pen d = new Pen(Color.FromArgb(70, Theme.Gold), 1)) g.DrawLine(d, 452, PanelRect.Y + 22, 452, PanelRect.Bottom - 22);
+				using (Pen d = new Pen(Color.FromArgb(90, Theme.Gold), 1)) g.DrawLine(d, 600, 426, 920, 426);
 			}
-			using (Pen d = new Pen(Color.FromArgb(50, 255, 196, 92), 1)) g.DrawLine(d, 24, H - 36, W - 24, H - 36);
+			using (Pen d = new Pen(Color.FromArgb(50, Theme.Gold), 1)) g.DrawLine(d, 24, H - 36, W - 24, H - 36);
 		}
 		return bg;
 	}
@@ -319,7 +319,7 @@ internal sealed class LauncherWindow : Form {
 		public override Color ToolStripDropDownBackground { get { return Theme.Panel; } }
 		public override Color MenuItemSelected { get { return Theme.Steel; } }
 		public override Color MenuItemBorder { get { return Theme.Gold; } }
-		public override Color MenuBorder { get { return Color.FromArgb(140, 255, 196, 92); } }
+		public override Color MenuBorder { get { return Color.FromArgb(140, Theme.Gold); } }
 		public override Color SeparatorDark { get { return Theme.Steel; } }
 		public override Color SeparatorLight { get { return Theme.Panel; } }
 		public override Color CheckBackground { get { return Theme.Orange; } }

@@ -898,7 +898,7 @@ static class PbrLauncher
             Label head = new Label(); head.SetBounds(18, 14, 364, 28); head.Text = "SIGN IN";
             head.Font = new Font("Segoe UI", 14f, FontStyle.Bold); head.ForeColor = Theme.Gold;
             Label lblMsg = new Label(); lblMsg.SetBounds(18, 46, 364, 36);
-            lblMsg.ForeColor = Color.FromArgb(255, 138, 101); lblMsg.Text = msg ?? "Sign in to play. New here? Tick 'Create a new account'.";
+            lblMsg.ForeColor = Theme.Bad; lblMsg.Text = msg ?? "Sign in to play. New here? Tick 'Create a new account'.";
             if (msg == null) lblMsg.ForeColor = Theme.Muted;
             Label lbe = new Label(); lbe.Text = "Email"; lbe.SetBounds(18, 92, 90, 20);
             TextBox te = new TextBox();
@@ -928,10 +928,10 @@ static class PbrLauncher
                 // Invalid input returns without setting DialogResult, so the dialog stays open
                 // with the reason shown. An email needs an '@' after at least one character, and
                 // the password must not be empty.
-                if (em.IndexOf('@') < 1 || tp.Text.Length == 0) { lblMsg.ForeColor = Color.FromArgb(255, 138, 101); lblMsg.Text = "Enter your email and password."; return; }
+                if (em.IndexOf('@') < 1 || tp.Text.Length == 0) { lblMsg.ForeColor = Theme.Bad; lblMsg.Text = "Enter your email and password."; return; }
                 // A new account needs a trimmed name of at least two characters. MaxLength caps it
                 // at 24.
-                if (cn.Checked && tn.Text.Trim().Length < 2) { lblMsg.ForeColor = Color.FromArgb(255, 138, 101); lblMsg.Text = "Pick a player name (2 to 24 letters)."; return; }
+                if (cn.Checked && tn.Text.Trim().Length < 2) { lblMsg.ForeColor = Theme.Bad; lblMsg.Text = "Pick a player name (2 to 24 letters)."; return; }
                 e = em; p = tp.Text; r = cn.Checked ? tn.Text.Trim() : null; ok = true;
                 f.DialogResult = DialogResult.OK;
             };
@@ -1269,7 +1269,7 @@ static class PbrLauncher
                     ss.AuthenticateAsClient(u.Host);
                     string req = "GET " + u.AbsolutePath + " HTTP/1.1\r\nHost: " + u.Host + "\r\n"
                         + "Connection: Upgrade\r\nUpgrade: websocket\r\nSec-WebSocket-Version: 13\r\n"
-                        + "Sec-WebSocket-Key: " + Convert.ToBase64String(RandomBytes(16)) + "\r\nUser-Agent: pbr-launcher/2.2\r\n\r\n";
+                        + "Sec-WebSocket-Key: " + Convert.ToBase64String(RandomBytes(16)) + "\r\nUser-Agent: pbr-launcher/" + LauncherVersion + "\r\n\r\n";
                     byte[] b = Encoding.ASCII.GetBytes(req);
                     ss.Write(b, 0, b.Length);
                     byte[] resp = new byte[256];
@@ -1361,7 +1361,7 @@ static class PbrLauncher
     static HttpWebRequest Req(string url)
     {
         HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
-        r.UserAgent = "pbr-launcher/2.2";
+        r.UserAgent = "pbr-launcher/" + LauncherVersion;
         r.Timeout = 30000;
         r.ReadWriteTimeout = 60000;
         r.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
